@@ -30,8 +30,13 @@ namespace Fan.WarehouseEnergy.Example
             }
         }
 
-        /// <summary>Plays one level; null when the room could not be joined.</summary>
         public static Level Run(string[] args)
+        {
+            return Run(args, Path.Combine(AppContext.BaseDirectory, "WarehouseEnergy.dll"));
+        }
+
+        /// <summary>Plays one level with the plug-in DLL at pluginPath; null when the room could not be joined.</summary>
+        public static Level Run(string[] args, string pluginPath)
         {
             LevelOptions options = Parse(args);
             Level level = Level.Build(options);
@@ -51,7 +56,7 @@ namespace Fan.WarehouseEnergy.Example
                 Console.WriteLine("[Level] Joined room '" + options.Room + "' as a client.");
             }
 
-            level.Manager = Loader.LoadPlugins(Path.Combine(AppContext.BaseDirectory, "WarehouseEnergy.dll"));
+            level.Manager = Loader.LoadPlugins(pluginPath);
 
             while (Time.unscaledTime < options.Seconds)
             {
