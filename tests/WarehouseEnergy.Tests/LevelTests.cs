@@ -34,6 +34,11 @@ namespace Fan.WarehouseEnergy.Tests
 
             Assert.Contains("awaitingQuota=1", log);
             Assert.DoesNotContain("registered an invisible crystal tracker", log);
+
+            // With no deck renderer left, the deck is found from the platform's colliders.
+            World.Play("--seconds", "0");
+            World.Find("Deck").GetComponent<Renderer>().enabled = false;
+            Assert.Contains("deckSource='PlatformColliderLocalBounds', deckObject='Deck'", World.Frames(1));
         }
 
         [Fact]

@@ -40,12 +40,29 @@ namespace Fan.WarehouseEnergy.Tests
             PhotonNetwork.LeaveRoom();
             Chainloader.PluginInfos.Clear();
 
+            return Capture(() => Level = Program.Run(args, pluginPath));
+        }
+
+        /// <summary>Runs more frames of the world as it stands.</summary>
+        public static string Frames(int count)
+        {
+            return Capture(() =>
+            {
+                for (int i = 0; i < count; i++)
+                {
+                    Simulation.Frame();
+                }
+            });
+        }
+
+        private static string Capture(Action action)
+        {
             StringWriter log = new StringWriter();
             TextWriter console = Console.Out;
             Console.SetOut(log);
             try
             {
-                Level = Program.Run(args, pluginPath);
+                action();
             }
             finally
             {
