@@ -33,7 +33,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; set; }
         public string Location { get; set; }
-        public BaseUnityPlugin Instance { get; set; }
     }
 
     public static class Paths
@@ -64,7 +63,6 @@ namespace BepInEx
                 info = new PluginInfo { Metadata = metadata, Location = GetType().Assembly.Location };
                 Chainloader.PluginInfos[metadata.GUID] = info;
             }
-            info.Instance = this;
             Info = info;
             Logger = BepInEx.Logging.Logger.CreateLogSource(metadata.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), true, metadata);
@@ -89,7 +87,6 @@ namespace BepInEx.Logging
 {
     public enum LogLevel
     {
-        Fatal = 1,
         Error = 2,
         Warning = 4,
         Message = 8,

@@ -14,9 +14,7 @@ namespace Photon.Pun
 {
     public enum RpcTarget
     {
-        All = 0,
-        Others = 1,
-        MasterClient = 2
+        Others = 1
     }
 
     [AttributeUsage(AttributeTargets.Method)]
@@ -35,9 +33,10 @@ namespace Photon.Pun
             get { return !PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient; }
         }
 
+        /// <summary>In a room the call goes to the other players (RpcTarget.Others, the only target here).</summary>
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
-            PhotonNetwork.SendRpc(this, methodName, target, parameters ?? new object[0]);
+            PhotonNetwork.SendRpc(this, methodName, parameters ?? new object[0]);
         }
 
         public static PhotonView Find(int viewID)
@@ -117,14 +116,9 @@ namespace Photon.Pun
             return spawned;
         }
 
-        internal static void SendRpc(PhotonView view, string methodName, RpcTarget target, object[] parameters)
+        internal static void SendRpc(PhotonView view, string methodName, object[] parameters)
         {
-            if (!InRoom) { return; }
-            if (target == RpcTarget.All || (target == RpcTarget.MasterClient && IsMasterClient))
-            {
-                Invoke(view, methodName, parameters);
-            }
-            if (target != RpcTarget.MasterClient || !IsMasterClient)
+            if (InRoom)
             {
                 Record("rpc", view.ViewID, methodName, parameters);
             }

@@ -154,11 +154,6 @@ namespace UnityEngine
             get { return (Transform)_components[0]; }
         }
 
-        public GameObject gameObject
-        {
-            get { return this; }
-        }
-
         public bool activeSelf
         {
             get { return _activeSelf; }
@@ -662,11 +657,6 @@ namespace UnityEngine
             get { return Simulation.GameTime; }
         }
 
-        public static float time
-        {
-            get { return Simulation.GameTime; }
-        }
-
         public static float deltaTime
         {
             get { return Simulation.FixedStep; }
@@ -727,11 +717,6 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         internal int handle;
-
-        public string name
-        {
-            get { return handle != 0 ? "Level" : string.Empty; }
-        }
 
         public bool IsValid()
         {

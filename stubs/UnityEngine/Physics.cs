@@ -45,9 +45,7 @@ namespace UnityEngine
 
     public enum QueryTriggerInteraction
     {
-        UseGlobal = 0,
-        Ignore = 1,
-        Collide = 2
+        UseGlobal = 0
     }
 
     public struct LayerMask
@@ -56,11 +54,6 @@ namespace UnityEngine
         private static readonly string[] LayerNames = { "Default", "TransparentFX", "Ignore Raycast", "", "Water", "UI", "", "", "PhysGrabObject" };
 
         public int value { get; set; }
-
-        public static implicit operator int(LayerMask mask)
-        {
-            return mask.value;
-        }
 
         public static implicit operator LayerMask(int mask)
         {

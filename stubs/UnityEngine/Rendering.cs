@@ -10,9 +10,7 @@ namespace UnityEngine.Rendering
 {
     public enum CullMode
     {
-        Off = 0,
-        Front = 1,
-        Back = 2
+        Off = 0
     }
 
     public enum ShadowCastingMode
@@ -110,7 +108,6 @@ namespace UnityEngine
 
     public enum FilterMode
     {
-        Point = 0,
         Bilinear = 1,
         Trilinear = 2
     }
@@ -207,7 +204,6 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public bool isReadable { get { return true; } }
         public int vertexCount { get { return _vertices.Count; } }
-        public Vector3[] normals { get { return _normals.ToArray(); } }
 
         public void SetVertices(List<Vector3> inVertices) { _vertices = new List<Vector3>(inVertices); }
         public void SetNormals(List<Vector3> inNormals) { _normals = new List<Vector3>(inNormals); }
@@ -309,14 +305,12 @@ namespace UnityEngine
 
     public enum LineAlignment
     {
-        View = 0,
-        TransformZ = 1
+        View = 0
     }
 
     public enum LineTextureMode
     {
-        Stretch = 0,
-        Tile = 1
+        Stretch = 0
     }
 
     public sealed class LineRenderer : Renderer
@@ -366,16 +360,12 @@ namespace UnityEngine
 
     public enum LightType
     {
-        Spot = 0,
-        Directional = 1,
         Point = 2
     }
 
     public enum LightShadows
     {
-        None = 0,
-        Hard = 1,
-        Soft = 2
+        None = 0
     }
 
     public sealed class Light : Behaviour
