@@ -2558,12 +2558,12 @@ namespace Fan.WarehouseEnergy
             // Texture dimensions are optional: the actual fit uses the original
             // dirt 11 plane.
             float imageAspect = 1.2949183f;
-            // When phase N0 has a size, its height divided by its width replaces the built-in
+            // When phase N0 has a size, its width divided by its height replaces the built-in
             // default ratio.
             Texture2D firstPhase = _terminalPhaseTextures != null && _terminalPhaseTextures.Length > 0 ? _terminalPhaseTextures[0] : null;
             if (firstPhase != null && firstPhase.width > 0 && firstPhase.height > 0)
             {
-                imageAspect = firstPhase.height / (float)firstPhase.width;
+                imageAspect = firstPhase.width / (float)firstPhase.height;
             }
             Vector3 terminalRight = originalDisplaySquare.right.normalized;
             float originalHousingHalfDepth = Mathf.Abs(Vector3.Dot(

@@ -83,6 +83,9 @@ namespace Fan.WarehouseEnergy.Tests
             World.Play("--seconds", "15");
             Assert.Equal("FanWarehouseEnergy_TerminalPhase_N2", World.MonitorTexture());
             Assert.True(World.MonitorImage().enabled);
+            // The shipped phases are 22x17 pixels, and the image keeps that width to height on the screen.
+            Vector3 imageSize = World.MonitorImage().bounds.size;
+            Assert.Equal(22f / 17f, imageSize.x / imageSize.y, 2);
 
             // Before the extraction counts anything, the valuables standing on the deck already count.
             string log = World.Play("--haul", "50000", "--seconds", "1.5");
