@@ -695,7 +695,7 @@ namespace Fan.WarehouseEnergy
                     // readable by default.
                     Texture2D copy = new Texture2D(src.width, src.height, TextureFormat.RGBA32, true);
                     copy.SetPixels32(src.GetPixels32());
-                    copy.Apply(false, false);
+                    copy.Apply(true, false);
                     copy.name = "FanWarehouseEnergy_TerminalPhase_N" + phase.ToString(CultureInfo.InvariantCulture) + "_FallbackFromN" + source.ToString(CultureInfo.InvariantCulture);
                     copy.filterMode = FilterMode.Bilinear;
                     copy.anisoLevel = 8;
