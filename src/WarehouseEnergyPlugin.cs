@@ -986,8 +986,9 @@ namespace Fan.WarehouseEnergy
 
                 // A pad whose quota was never reached is dropped once both the point and the
                 // platform are inactive. A reached quota keeps the pad, so the crystal can still
-                // appear after closure.
-                if (!pad.QuotaReached && !extractionActive && !platformActive)
+                // appear after closure, unless the point was destroyed (the level unloaded) before
+                // a crystal exists.
+                if ((!pad.QuotaReached || (pad.ExtractionPoint == null && pad.PanelRoot == null)) && !extractionActive && !platformActive)
                 {
                     _removeIds.Add(pair.Key);
                     continue;
