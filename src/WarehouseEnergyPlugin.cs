@@ -943,7 +943,7 @@ namespace Fan.WarehouseEnergy
                     continue;
                 }
 
-                if (pad.PanelRoot != null)
+                if (pad.CrystalRoot != null)
                 {
                     // Runs every frame so the light pulse animates, not only when the energy
                     // changes.
@@ -988,7 +988,7 @@ namespace Fan.WarehouseEnergy
                 // platform are inactive. A reached quota keeps the pad, so the crystal can still
                 // appear after closure, unless the point was destroyed (the level unloaded) before
                 // a crystal exists.
-                if ((!pad.QuotaReached || (pad.ExtractionPoint == null && pad.PanelRoot == null)) && !extractionActive && !platformActive)
+                if ((!pad.QuotaReached || (pad.ExtractionPoint == null && pad.CrystalRoot == null)) && !extractionActive && !platformActive)
                 {
                     _removeIds.Add(pair.Key);
                     continue;
@@ -1023,9 +1023,9 @@ namespace Fan.WarehouseEnergy
                     pad.CachedWorldPosition = pad.Platform.TransformPoint(pad.PlatformLocalPosition);
                     pad.CachedWorldRotation = pad.Platform.rotation * pad.PlatformLocalRotation;
 
-                    if (pad.PanelRoot != null)
+                    if (pad.CrystalRoot != null)
                     {
-                        pad.PanelRoot.transform.SetPositionAndRotation(pad.CachedWorldPosition, pad.CachedWorldRotation);
+                        pad.CrystalRoot.transform.SetPositionAndRotation(pad.CachedWorldPosition, pad.CachedWorldRotation);
                     }
                 }
 
@@ -1048,7 +1048,7 @@ namespace Fan.WarehouseEnergy
                     if (extractionActive) { MonitorQuota(pad); }
                 }
 
-                if (pad.PanelRoot == null)
+                if (pad.CrystalRoot == null)
                 {
                     // "Closed" means that either the point or the platform has gone inactive.
                     bool collectionPointClosed = !extractionActive || !platformActive;
@@ -1102,9 +1102,9 @@ namespace Fan.WarehouseEnergy
                 PadState pad;
                 if (_pads.TryGetValue(_removeIds[i], out pad) && pad != null)
                 {
-                    if (pad.PanelRoot != null)
+                    if (pad.CrystalRoot != null)
                     {
-                        Destroy(pad.PanelRoot);
+                        Destroy(pad.CrystalRoot);
                     }
 
                     if (pad.TerminalDisplayRoot != null)
@@ -1396,7 +1396,7 @@ namespace Fan.WarehouseEnergy
 
         /// <summary>
         /// Returns null when no deck surface can be found, so no position is ever guessed;
-        /// ScanExtractionPoints then retries after 5 s. A new pad has no visible crystal: PanelRoot
+        /// ScanExtractionPoints then retries after 5 s. A new pad has no visible crystal: CrystalRoot
         /// stays null until the physical crystal is configured.
         /// </summary>
         private PadState CreatePad(Component extractionPoint, Transform platform, Transform ramp)
@@ -1594,7 +1594,7 @@ namespace Fan.WarehouseEnergy
         /// </summary>
         private void SpawnCrystalVisual(PadState pad)
         {
-            if (pad == null || pad.CrystalSpawnAttempted || pad.PanelRoot != null || !pad.QuotaReached || !pad.CompletionStateSeen || !IsAuthority(pad))
+            if (pad == null || pad.CrystalSpawnAttempted || pad.CrystalRoot != null || !pad.QuotaReached || !pad.CompletionStateSeen || !IsAuthority(pad))
             {
                 return;
             }
@@ -1730,7 +1730,7 @@ namespace Fan.WarehouseEnergy
                     {
                         // Only a pad without a crystal can match, so one pad never takes two
                         // crystals.
-                        if (candidate != null && candidate.SourcePhotonViewId == sourceViewId && candidate.PanelRoot == null) { related = candidate; break; }
+                        if (candidate != null && candidate.SourcePhotonViewId == sourceViewId && candidate.CrystalRoot == null) { related = candidate; break; }
                     }
 
                     if (related == null)
@@ -1779,7 +1779,7 @@ namespace Fan.WarehouseEnergy
 
             pad.PhysicalCrystalConfigured = true;
             pad.CrystalSpawnAttempted = true;
-            pad.PanelRoot = root;
+            pad.CrystalRoot = root;
             pad.Scene = root.scene;
             pad.EnergyFraction = Math.Max(0.0, Math.Min(MaxCrystalEnergyFraction, energy));
             pad.SurplusAmount = Math.Max(0, surplus);
@@ -2177,14 +2177,14 @@ namespace Fan.WarehouseEnergy
         }
 
         /// <summary>
-        /// Rebuilds the presentation under PanelRoot. Any previous presentation is destroyed first,
+        /// Rebuilds the presentation under CrystalRoot. Any previous presentation is destroyed first,
         /// so calling this twice does not stack copies. Everything is sized from
         /// PhysicalPrefabBounds; if any axis is under 5 cm, it falls back to 0.8 m by the clamped
         /// height.
         /// </summary>
         private void BuildCrystal(PadState pad)
         {
-            if (pad == null || pad.PanelRoot == null)
+            if (pad == null || pad.CrystalRoot == null)
             {
                 return;
             }
@@ -2195,7 +2195,7 @@ namespace Fan.WarehouseEnergy
             }
 
             GameObject presentationRoot = new GameObject("Fan_WarehouseEnergy_Crystal_Presentation");
-            presentationRoot.transform.SetParent(pad.PanelRoot.transform, false);
+            presentationRoot.transform.SetParent(pad.CrystalRoot.transform, false);
             pad.PresentationRoot = presentationRoot;
 
             Bounds localBounds = pad.PhysicalPrefabBounds;
@@ -3684,7 +3684,7 @@ namespace Fan.WarehouseEnergy
         {
             pad.ItemsCharging.Clear();
 
-            if (pad.PanelRoot == null)
+            if (pad.CrystalRoot == null)
             {
                 return;
             }
@@ -3696,7 +3696,7 @@ namespace Fan.WarehouseEnergy
                 : Vector3.zero;
             // The prefab centre is used only for a configured physical crystal; otherwise the root
             // origin is used.
-            Vector3 center = pad.PanelRoot.transform.TransformPoint(localChargeCenter) + pad.PanelRoot.transform.up * centerHeight;
+            Vector3 center = pad.CrystalRoot.transform.TransformPoint(localChargeCenter) + pad.CrystalRoot.transform.up * centerHeight;
             Collider[] colliders = Physics.OverlapSphere(
                 center,
                 range,
@@ -3781,7 +3781,7 @@ namespace Fan.WarehouseEnergy
             int segmentCount = pad.SegmentRenderers != null ? pad.SegmentRenderers.Length : CrystalMaxSegments;
             int segments = Mathf.Clamp(Mathf.CeilToInt((float)cellValue), 0, segmentCount);
 
-            if (pad.PanelRoot != null && pad.SegmentRenderers != null)
+            if (pad.CrystalRoot != null && pad.SegmentRenderers != null)
             {
                 for (int i = 0; i < pad.SegmentRenderers.Length; i++)
                 {
@@ -4327,9 +4327,9 @@ namespace Fan.WarehouseEnergy
             {
                 if (pad != null)
                 {
-                    if (pad.PanelRoot != null)
+                    if (pad.CrystalRoot != null)
                     {
-                        Destroy(pad.PanelRoot);
+                        Destroy(pad.CrystalRoot);
                     }
 
                     if (pad.TerminalDisplayRoot != null)
@@ -4370,7 +4370,7 @@ namespace Fan.WarehouseEnergy
         }
 
         /// <summary>
-        /// State for one tracked extraction point and its crystal. PanelRoot is the physical
+        /// State for one tracked extraction point and its crystal. CrystalRoot is the physical
         /// crystal's root once configured, and null before that. EnergyFraction stays within [0,
         /// 0.093333]. Timers hold Time.unscaledTime values. ClosureObservedAt and
         /// PendingRewardSince use -1 for "unset"; LastTerminalPhase and LastLoggedTerminalPhase use
@@ -4414,7 +4414,7 @@ namespace Fan.WarehouseEnergy
             internal Vector3 CachedWorldPosition;
             internal Quaternion CachedWorldRotation;
             internal Scene Scene;
-            internal GameObject PanelRoot;
+            internal GameObject CrystalRoot;
             internal Renderer[] SegmentRenderers;
             internal Light CrystalLight;
             internal Light CrystalFillLight;
