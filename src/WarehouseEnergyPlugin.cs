@@ -1847,11 +1847,11 @@ namespace Fan.WarehouseEnergy
 
             // Valuable behaviour is removed before NotValuableObject initializes so no
             // surplus HUD/value accounting can re-register the spawned object.
-            Component[] copiedValues = _valuableObjectType != null ? root.GetComponentsInChildren(_valuableObjectType, true) : new Component[0];
+            Component[] valuables = _valuableObjectType != null ? root.GetComponentsInChildren(_valuableObjectType, true) : new Component[0];
             Component firstValuable = null;
-            for (int i = 0; i < copiedValues.Length; i++)
+            for (int i = 0; i < valuables.Length; i++)
             {
-                if (copiedValues[i] != null) { firstValuable = copiedValues[i]; break; }
+                if (valuables[i] != null) { firstValuable = valuables[i]; break; }
             }
 
             if (_notValuableObjectType != null)
@@ -1880,28 +1880,28 @@ namespace Fan.WarehouseEnergy
                 }
             }
 
-            for (int i = 0; i < copiedValues.Length; i++)
+            for (int i = 0; i < valuables.Length; i++)
             {
-                Component value = copiedValues[i];
-                if (value == null) { continue; }
-                SetNumericField(_dollarValueOverrideField, value, 0);
-                SetNumericField(_dollarValueOriginalField, value, 0);
-                SetNumericField(_dollarValueCurrentField, value, 0);
+                Component valuable = valuables[i];
+                if (valuable == null) { continue; }
+                SetNumericField(_dollarValueOverrideField, valuable, 0);
+                SetNumericField(_dollarValueOriginalField, valuable, 0);
+                SetNumericField(_dollarValueCurrentField, valuable, 0);
                 if (_dollarValueSetField != null)
                 {
-                    try { _dollarValueSetField.SetValue(value, true); } catch { }
+                    try { _dollarValueSetField.SetValue(valuable, true); } catch { }
                 }
-                Behaviour behaviour = value as Behaviour;
+                Behaviour behaviour = valuable as Behaviour;
                 if (behaviour != null) { behaviour.enabled = false; }
-                Destroy(value);
+                Destroy(valuable);
             }
 
             if (_surplusValuableType != null)
             {
-                Component[] movingValues = root.GetComponentsInChildren(_surplusValuableType, true);
-                for (int i = 0; movingValues != null && i < movingValues.Length; i++)
+                Component[] surplusValuables = root.GetComponentsInChildren(_surplusValuableType, true);
+                for (int i = 0; surplusValuables != null && i < surplusValuables.Length; i++)
                 {
-                    if (movingValues[i] != null) { Destroy(movingValues[i]); }
+                    if (surplusValuables[i] != null) { Destroy(surplusValuables[i]); }
                 }
             }
 
@@ -1971,7 +1971,7 @@ namespace Fan.WarehouseEnergy
             bounds = new Bounds(Vector3.zero, Vector3.zero);
             if (root == null || renderers == null) { return false; }
 
-            bool first = false;
+            bool hasBounds = false;
             for (int i = 0; i < renderers.Length; i++)
             {
                 Renderer renderer = renderers[i];
@@ -1989,20 +1989,20 @@ namespace Fan.WarehouseEnergy
                 for (int c = 0; c < 8; c++)
                 {
                     Vector3 point = new Vector3(((c & 1) == 0 ? min.x : max.x), ((c & 2) == 0 ? min.y : max.y), ((c & 4) == 0 ? min.z : max.z));
-                    Vector3 roundedSpace = root.InverseTransformPoint(renderer.transform.TransformPoint(point));
-                    if (!first)
+                    Vector3 rootPoint = root.InverseTransformPoint(renderer.transform.TransformPoint(point));
+                    if (!hasBounds)
                     {
-                        bounds = new Bounds(roundedSpace, Vector3.zero);
-                        first = true;
+                        bounds = new Bounds(rootPoint, Vector3.zero);
+                        hasBounds = true;
                     }
                     else
                     {
-                        bounds.Encapsulate(roundedSpace);
+                        bounds.Encapsulate(rootPoint);
                     }
                 }
             }
 
-            return first && bounds.size.sqrMagnitude > 0.0001f;
+            return hasBounds && bounds.size.sqrMagnitude > 0.0001f;
         }
 
         /// <summary>
@@ -2671,8 +2671,8 @@ namespace Fan.WarehouseEnergy
                 Vector3 newCenter = imagePlane.transform.TransformPoint(surfaceBounds.center);
                 imagePlane.transform.position += oldCenter - newCenter;
 
-                Renderer imageOuterRenderer = imagePlane.GetComponent<Renderer>();
-                if (imageOuterRenderer == null)
+                Renderer imageRenderer = imagePlane.GetComponent<Renderer>();
+                if (imageRenderer == null)
                 {
                     throw new InvalidOperationException("The copied dirt 11 screen plane has no Renderer.");
                 }
@@ -2685,16 +2685,16 @@ namespace Fan.WarehouseEnergy
                 if (distinctDisplayMaterial.HasProperty("_MainTex")) { distinctDisplayMaterial.SetTexture("_MainTex", _terminalPhaseTextures[0]); }
                 if (distinctDisplayMaterial.HasProperty("_BaseMap")) { distinctDisplayMaterial.SetTexture("_BaseMap", _terminalPhaseTextures[0]); }
                 if (distinctDisplayMaterial.HasProperty("_Cull")) { distinctDisplayMaterial.SetInt("_Cull", (int)UnityEngine.Rendering.CullMode.Off); }
-                imageOuterRenderer.sharedMaterial = distinctDisplayMaterial;
-                imageOuterRenderer.enabled = true;
+                imageRenderer.sharedMaterial = distinctDisplayMaterial;
+                imageRenderer.enabled = true;
                 Logger.LogInfo("[TerminalMonitor] Display renderer configured with original screen mesh='" +
                     (surfaceMesh.sharedMesh != null ? surfaceMesh.sharedMesh.name : "<null>") +
                     "', meshReadable=" + (surfaceMesh.sharedMesh != null && surfaceMesh.sharedMesh.isReadable).ToString() +
                     ", shader='" + distinctDisplayMaterial.shader.name +
                     "', texture='" + _terminalPhaseTextures[0].width + "x" + _terminalPhaseTextures[0].height +
-                    "', initialRendererEnabled=" + imageOuterRenderer.enabled.ToString() + ".");
-                imageOuterRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-                imageOuterRenderer.receiveShadows = false;
+                    "', initialRendererEnabled=" + imageRenderer.enabled.ToString() + ".");
+                imageRenderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+                imageRenderer.receiveShadows = false;
 
                 GameObject warmGlow = new GameObject("Fan_WarehouseEnergy_Monitor_Warm_Glow");
                 warmGlow.transform.SetParent(assembly.transform, true);
@@ -2721,14 +2721,14 @@ namespace Fan.WarehouseEnergy
                 }
 
                 pad.TerminalDisplayRoot = assembly;
-                pad.TerminalDisplayRenderer = imageOuterRenderer;
+                pad.TerminalDisplayRenderer = imageRenderer;
                 pad.TerminalDisplayMaterial = distinctDisplayMaterial;
                 pad.TerminalDisplayWarningLogged = false;
 
                 UpdateTerminalMonitorFromLiveSurplus(pad);
 
                 Bounds copiedHousingWorldBounds = housing.GetComponent<Renderer>().bounds;
-                Bounds copiedScreenWorldBounds = imageOuterRenderer.bounds;
+                Bounds copiedScreenWorldBounds = imageRenderer.bounds;
                 Logger.LogInfo("[TerminalMonitor] CREATED. Source='" + GetTransformPath(originalDisplaySquare) +
                     "', sourceSurface='" + GetTransformPath(originalDirt11) +
                     "', screenRight=" + terminalRight.ToString("F3") +
@@ -3042,16 +3042,16 @@ namespace Fan.WarehouseEnergy
             bounds = default(Bounds);
             if (valuable == null) { return false; }
 
-            bool first = false;
+            bool hasBounds = false;
             Renderer[] renderers = valuable.GetComponentsInChildren<Renderer>(true);
             for (int i = 0; renderers != null && i < renderers.Length; i++)
             {
                 Renderer renderer = renderers[i];
                 if (renderer == null || !renderer.enabled || !renderer.gameObject.activeInHierarchy) { continue; }
-                if (!first)
+                if (!hasBounds)
                 {
                     bounds = renderer.bounds;
-                    first = true;
+                    hasBounds = true;
                 }
                 else
                 {
@@ -3059,17 +3059,17 @@ namespace Fan.WarehouseEnergy
                 }
             }
 
-            if (!first)
+            if (!hasBounds)
             {
                 Collider[] colliders = valuable.GetComponentsInChildren<Collider>(true);
                 for (int i = 0; colliders != null && i < colliders.Length; i++)
                 {
                     Collider collider = colliders[i];
                     if (collider == null || !collider.enabled || !collider.gameObject.activeInHierarchy) { continue; }
-                    if (!first)
+                    if (!hasBounds)
                     {
                         bounds = collider.bounds;
-                        first = true;
+                        hasBounds = true;
                     }
                     else
                     {
@@ -3078,13 +3078,13 @@ namespace Fan.WarehouseEnergy
                 }
             }
 
-            if (!first)
+            if (!hasBounds)
             {
                 bounds = new Bounds(valuable.transform.position, Vector3.one * 0.25f);
-                first = true;
+                hasBounds = true;
             }
 
-            return first;
+            return hasBounds;
         }
 
         /// <summary>
@@ -3494,7 +3494,7 @@ namespace Fan.WarehouseEnergy
             double appliedFraction = pad.EnergyFraction - before;
             // Filled cells after the reward, rounded to the nearest whole cell and clamped to 0–4;
             // used only in the log.
-            int oneHundredthSegments = Mathf.Clamp(
+            int filledSegments = Mathf.Clamp(
                 Mathf.RoundToInt((float)(pad.EnergyFraction / EnergyFractionPerCrystalCell)),
                 0,
                 CrystalMaxSegments);
@@ -3502,7 +3502,7 @@ namespace Fan.WarehouseEnergy
             double totalPercent = pad.EnergyFraction / MaxCrystalEnergyFraction * 100.0;
 
             Logger.LogInfo("Warehouse surplus reward: $" + surplus + " -> " + addedCrystalCount +
-                " crystal cell(s), " + oneHundredthSegments + "/" + CrystalMaxSegments +
+                " crystal cell(s), " + filledSegments + "/" + CrystalMaxSegments +
                 " filled. Stored " + Math.Round(appliedPercent, 1) + "% of crystal capacity (" +
                 Math.Round(totalPercent, 1) + "% total).");
 
