@@ -1199,8 +1199,7 @@ namespace Fan.WarehouseEnergy
                 }
 
                 // Convert.ChangeType matches the field's declared numeric type.
-                object field = Convert.ChangeType(100000, _dollarValueOverrideField.FieldType);
-                _dollarValueOverrideField.SetValue(valuable, field);
+                _dollarValueOverrideField.SetValue(valuable, Convert.ChangeType(100000, _dollarValueOverrideField.FieldType));
 
                 if (_dollarValueSetField != null)
                 {
