@@ -362,7 +362,7 @@ namespace Fan.WarehouseEnergy
                 // Reads the stock battery cost once now. Update repeats this every 5 seconds,
                 // because the station is usually not live at load time.
                 RefreshStockChargingSettings(true);
-                Logger.LogInfo("Quota Surplus Energy 0.4.13 initialized. F4 spawns a $100,000 test valuable (host/singleplayer only). Crystal waits for ExtractionPoint.State.Complete and for the collection point/platform to deactivate before appearing. Terminal monitor uses the real Display Square + dirt 11 screen mesh.");
+                Logger.LogInfo(PluginName + " " + PluginVersion + " initialized. F4 spawns a $100,000 test valuable (host/singleplayer only). Crystal waits for ExtractionPoint.State.Complete and for the collection point/platform to deactivate before appearing. Terminal monitor uses the real Display Square + dirt 11 screen mesh.");
                 if (_receiveChargeMethod != null)
                 {
                     Logger.LogInfo("Resolved ItemBattery.ReceiveCharge signature: " + _receiveChargeMethod.ReturnType.Name + " ReceiveCharge(" +
@@ -2267,7 +2267,7 @@ namespace Fan.WarehouseEnergy
             // Energy gauge: four gold ticks (one per $7,000 cell) placed above
             // the crystal. The ticks are sized to the game's physical prefab
             // bounds.
-            int totalSegments = 4;
+            int totalSegments = CrystalMaxSegments;
             float segmentCenterY = localBounds.max.y + Mathf.Max(0.08f, displayHeight * 0.08f);
 
             float seriesWidth = Mathf.Max(0.42f, size.x * 1.12f);
