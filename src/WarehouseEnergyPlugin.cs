@@ -3027,7 +3027,7 @@ namespace Fan.WarehouseEnergy
             // are still falling or resting, while rejecting unrelated valuables
             // below the deck or far above it.
             float deckTop = deckBounds.max.y;
-            bool yWithinSpawnEnvelope = valuableOnPlatform.max.y >= deckTop - ClosureSettleDelay && valuableOnPlatform.min.y <= deckTop + 2.25f;
+            bool yWithinSpawnEnvelope = valuableOnPlatform.max.y >= deckTop - 0.45f && valuableOnPlatform.min.y <= deckTop + 2.25f;
 
             return xOverlaps && zOverlaps && yWithinSpawnEnvelope;
         }
@@ -3212,7 +3212,7 @@ namespace Fan.WarehouseEnergy
                     float allowedDepth = Mathf.Max(0.12f, bounds.size.y * 0.20f);
                     bool suitableDepth =
                         Mathf.Abs(candidateBounds.center.z - bounds.center.z) <= allowedDepth &&
-                        candidateBounds.size.z <= Mathf.Max(TerminalSurplusScanInterval, candidateBounds.size.y * 0.65f);
+                        candidateBounds.size.z <= Mathf.Max(0.35f, candidateBounds.size.y * 0.65f);
 
                     if (meaningfullyLarger && centeredEnough && suitableDepth)
                     {
