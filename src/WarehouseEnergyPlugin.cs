@@ -2381,7 +2381,7 @@ namespace Fan.WarehouseEnergy
             pad.ChargingBeamCore.enabled = active;
             if (!active)
             {
-                if (Time.unscaledTime > pad.ChargingBeamUntil || target == null || (target != null && !target.gameObject.activeInHierarchy))
+                if (Time.unscaledTime > pad.ChargingBeamUntil || target == null || !target.gameObject.activeInHierarchy)
                 {
                     pad.ChargingBeamTarget = null;
                     // When the beam lapses, the authority sends target 0 once so clients clear
@@ -3149,7 +3149,7 @@ namespace Fan.WarehouseEnergy
                 found = true;
             }
 
-            // In REPO, ExtractionPoint.emojiScreen commonly points at the
+            // In the game, ExtractionPoint.emojiScreen commonly points at the
             // TextMeshPro label itself. Without a RectTransform, start from the
             // label's own renderer bounds; a larger screen/housing renderer or
             // collider in the parent hierarchy is searched for below.
